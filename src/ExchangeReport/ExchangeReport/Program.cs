@@ -896,7 +896,7 @@ namespace PSConsoleTest
             _logFilePath = 
                 System.IO.Path.Combine(
                     System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
-                    @"LordaNix\MD3Ent\logs\",
+                    "LordaNix", "MD3Ent", "logs",
                     string.Format("exchconnect{0}-{1}.log", System.DateTime.Now.ToString("ddMMyyyy.HHmmss"),
                                    _connectionPrefix)
                 );
@@ -1043,6 +1043,16 @@ namespace PSConsoleTest
                             case "emc38":
                                 OnMailboxInboxForwardRulesReport(conn, emc_cfg, task);
                                 _steps += StepsOf_OnMailboxInboxForwardRulesReport();
+                                break;
+
+                            case "ews_unread":
+                                OnEWSUnread(task.resultFilePath, ReadEWSConfig());
+                                break;
+                            case "ews_attachment_stat":
+                                OnEWSAttachmentStat(task.resultFilePath, ReadEWSConfig());
+                                break;
+                            case "ews_attachment_ext_stat":
+                                OnEWSAttachmentExtStat(task.resultFilePath, ReadEWSConfig());
                                 break;
                         }
                     }

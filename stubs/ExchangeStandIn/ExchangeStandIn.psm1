@@ -74,8 +74,7 @@ function Get-MailboxStatistics {
     [CmdletBinding()]
     param([Parameter(Mandatory = $true, Position = 0)][string]$Identity)
     foreach ($mailbox in Find-Mailbox (Read-Organisation) $Identity) {
-        $items = @($mailbox.Folders.Items)
-        [pscustomobject]@{ DisplayName = $mailbox.Name; ItemCount = $items.Count; TotalItemSize = Format-ByteSize ($items | Measure-Object Size -Sum).Sum }
+        [pscustomobject]@{ TotalItemSize = Format-ByteSize ($mailbox.Folders.Items | Measure-Object Size -Sum).Sum }
     }
 }
 

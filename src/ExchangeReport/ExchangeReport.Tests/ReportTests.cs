@@ -101,6 +101,8 @@ namespace ExchangeReport.Tests
                 .Section("000", 3, "emc36", "Masks,6 = ann@fabrikam.com;dave@contoso.com")
                 .Section("000", 4, "emc36", "Masks,6 = *")
                 .Section("000", 5, "emc36", "Masks,6 = carol@fabrikam.com")
+                .Section("000", 6, "emc36", "Masks,6 = bob")
+                .Section("000", 7, "emc36", "Masks,6 = @fabrikam.com")
                 .Start(1);
 
             Assert.Equal(new[] { "ann@contoso.com" }, run.Column("000", 0, "A"));
@@ -109,6 +111,8 @@ namespace ExchangeReport.Tests
             Assert.Equal(new[] { "ann@contoso.com", "dave@contoso.com" }, run.Column("000", 3, "A"));
             Assert.Equal(4, run.Column("000", 4, "A").Count);
             Assert.Empty(run.Column("000", 5, "A"));
+            Assert.Equal(new[] { "bob@contoso.com" }, run.Column("000", 6, "A"));
+            Assert.Equal(new[] { "ann@contoso.com" }, run.Column("000", 7, "A"));
         }
 
         [Fact]
@@ -132,6 +136,17 @@ namespace ExchangeReport.Tests
 
             Assert.StartsWith("0|", File.ReadAllText(run.Folder + "exception_" + ReportRun.Prefix));
             Assert.False(File.Exists(run.Folder + "result_001_0"));
+        }
+
+        [Fact]
+        public void ACancelFileStopsTheRunWithAnExceptionFile()
+        {
+            var run = new ReportRun().Options("000", ReportRun.General).Section("000", 0, "emc35");
+            File.WriteAllText(run.Folder + "cancel", "");
+            run.Start(1);
+
+            Assert.StartsWith("0|", File.ReadAllText(run.Folder + "exception_" + ReportRun.Prefix));
+            Assert.False(File.Exists(run.Folder + "result_000_0"));
         }
 
         [Fact]

@@ -51,7 +51,7 @@ namespace PSConsoleTest
                 credential = " -Credential $credential";
             }
             Run("$session = New-PSSession -ConfigurationName Microsoft.Exchange -ConnectionUri 'http://" +
-                cfg.serverComputerName + "/PowerShell/' -Authentication " + cfg.AuthKind +
+                cfg.serverComputerName.Replace("'", "''") + "/PowerShell/' -Authentication " + cfg.AuthKind +
                 credential, true);
             _hasSession = true;
             if (cfg.workMode == WorkModeEnum.ImportSession)

@@ -920,13 +920,13 @@ namespace PSConsoleTest
 
         static bool ProcessOneChapter(string chapPrefix, string connectionPrefix)
         {
-            CheckCancel();
-
             bool ok_run = true;
             SectionTask currentTask = null;
             _stage = ExecStage.Initing;
             try
             {
+                CheckCancel();
+
                 _isDebug = (System.IO.File.Exists("debug.txt"));
                 EMCConnector._isDebug = _isDebug;
                 EWSConnector._isDebug = _isDebug;
@@ -1239,13 +1239,13 @@ $report";
                     {
                         name = parts[0];
                         domain = parts[1];
-                        if (!name.Contains("*"))
-                            name = name + "@*";
                     }
                     else
                     {
                         name = alias;
                     }
+                    if (IsNotEmpty(name) && !name.Contains("*"))
+                        name = name + "@*";
 
                     // Mask is a filter
                     bool NameIsFilter = IsFilter(name);

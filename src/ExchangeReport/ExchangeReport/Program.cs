@@ -39,9 +39,9 @@ namespace PSConsoleTest
 
                 foreach (var line in opt)
                 {
-                    int eqPos = line.IndexOf(',');
+                    int commaPos = line.IndexOf(',');
                     int valPos = line.IndexOf('=');
-                    var paramName = line.Substring(0, eqPos);
+                    var paramName = line.Substring(0, commaPos);
                     var val = (valPos + 2 < line.Length) ? line.Substring(valPos + 2) : "";
                     val = val.Replace("##", "#");
 
@@ -1106,8 +1106,8 @@ namespace PSConsoleTest
 
 
             var exchangeVersion = _generalOptions.QVS(InputOptions.valVersion, "");
-            var visits = exchangeVersion == "365";
-            if (visits)
+            var isOffice365 = exchangeVersion == "365";
+            if (isOffice365)
             {
                 emc_cfg.workMode = WorkModeEnum.ImportSession;
                 emc_cfg.AuthKind = "Basic";

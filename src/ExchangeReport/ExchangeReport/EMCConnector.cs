@@ -51,7 +51,7 @@ namespace PSConsoleTest
                 credential = " -Credential $credential";
             }
             Run("$session = New-PSSession -ConfigurationName Microsoft.Exchange -ConnectionUri 'http://" +
-                cfg.serverComputerName.Replace("'", "''") + "/PowerShell/' -Authentication " + cfg.AuthKind +
+                Program.EscapeSingleQuoted(cfg.serverComputerName) + "/PowerShell/' -Authentication " + cfg.AuthKind +
                 credential, true);
             _hasSession = true;
             if (cfg.workMode == WorkModeEnum.ImportSession)
@@ -86,7 +86,7 @@ namespace PSConsoleTest
         private static string OrFilter(string property, string list)
         {
             var parts = list.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(v => property + " -eq '" + v.Trim().Replace("'", "''") + "'");
+                .Select(v => property + " -eq '" + Program.EscapeSingleQuoted(v.Trim()) + "'");
             return parts.Any() ? "(" + string.Join(" -or ", parts) + ")" : "";
         }
 

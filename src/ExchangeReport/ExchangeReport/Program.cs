@@ -518,7 +518,7 @@ namespace PSConsoleTest
             return result;
         }
 
-        private static string EscapeSingleQuoted(string value)
+        internal static string EscapeSingleQuoted(string value)
         {
             var sb = new StringBuilder(value.Length);
             foreach (char c in value)

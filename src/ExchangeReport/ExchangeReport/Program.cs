@@ -282,7 +282,7 @@ namespace PSConsoleTest
 
             Log(System.DateTime.Now + ":Getting quota information for each address and writing to file");
 
-            Dictionary<string, string> databaseQuotaChache = new Dictionary<string, string>();
+            Dictionary<string, string> databaseQuotaCache = new Dictionary<string, string>();
 
             using (var file = new StreamWriter(task.resultFilePath, false, new UTF8Encoding(false)))
             {
@@ -337,7 +337,7 @@ namespace PSConsoleTest
                     {
                         is_default = "1";
                         Log("Default quota. Taking size for database");
-                        var cachedResult = databaseQuotaChache.TryGetValue(param_db, out real_q);
+                        var cachedResult = databaseQuotaCache.TryGetValue(param_db, out real_q);
                         Log("Known for {0} database? {1}",param_db, cachedResult);
                         if(!cachedResult)
                         {
@@ -348,7 +348,7 @@ namespace PSConsoleTest
                             {
                                 real_q = result.Members["ProhibitSendQuota"].Value.ToString();
                             }
-                            databaseQuotaChache.Add(param_db, real_q);
+                            databaseQuotaCache.Add(param_db, real_q);
                         }
                     }
                     else
@@ -574,13 +574,13 @@ namespace PSConsoleTest
                         string address = row[0];
 
                         Log("Processing {0} mailbox, getting inbox rules..", address);
-                        var responce = emc.ExecuteScript("Get-InboxRule -Mailbox '" + EscapeSingleQuoted(address) + "' -WarningAction SilentlyContinue " +
+                        var response = emc.ExecuteScript("Get-InboxRule -Mailbox '" + EscapeSingleQuoted(address) + "' -WarningAction SilentlyContinue " +
                             "| Select-Object Name, ForwardTo, ForwardAsAttachmentTo, RedirectTo",
                             "| Select-Object Name, ForwardTo, ForwardAsAttachmentTo, RedirectTo");
 
-                        Log("Got {0} rules, processing..", responce.Count);
+                        Log("Got {0} rules, processing..", response.Count);
 
-                        foreach (var res in responce)
+                        foreach (var res in response)
                         {
                             CheckCancel();
                             string name = GetValue(res, "Name");

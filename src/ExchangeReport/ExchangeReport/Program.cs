@@ -470,7 +470,7 @@ namespace PSConsoleTest
                     string address = row[0];
                     string fwdAddr = row[1];
                     string fwdSmtp = row[2];
-                    bool Deliv = (row[3].ToLower().Equals("true")) ? true : false;
+                    bool Deliv = row[3].ToLower().Equals("true");
 
                     if (!string.IsNullOrEmpty(fwdAddr))
                     {
@@ -1344,7 +1344,6 @@ $report";
                 k++;
             }
 
-            result = null;
             return aliasList;
         }
         
@@ -1359,9 +1358,7 @@ $report";
         private static string[][] GetMailboxList(EMCConnector emc, EMCConfig cfg, string masks, string fields,
             string filter = "", string extra = "", int limit = 1000)
         {
-            var addresses = DoGetMailboxList(emc, cfg, masks, fields, filter, extra, limit);
-
-            return addresses;
+            return DoGetMailboxList(emc, cfg, masks, fields, filter, extra, limit);
         }
     
     }
